@@ -75,7 +75,7 @@ namespace Gallefen.Apps.Management
 				MID = AppContext.MachineID,
 				Version = AppContext.Version
 			};
-			string str = request.method_0();
+			string str = request.Serialize();
 			UpdateContext.updateResponse = new UpdateResponse(AppContext.SendRequest(100, str, 2, 3000));
 			if (UpdateContext.updateResponse.Update == null)
 			{
@@ -334,5 +334,10 @@ internal static class WindowNativeMethods
 	public static extern bool SetForegroundWindow(System.IntPtr hWnd);
 
 	[System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "ShowWindow")]
-	public static extern System.IntPtr ShowWindow(System.IntPtr hWnd, int command);
+	public static extern System.IntPtr ShowWindow(System.IntPtr hWnd, WindowShowStyle command);
+
+	public enum WindowShowStyle
+	{
+		SW_SHOWNORMAL = 1
+	}
 }
