@@ -12,7 +12,7 @@ namespace Gallefen.Tests
     /// <summary>
     /// The store jobs against the stand-in, started in-process on 127.0.0.1 for each test.
     /// </summary>
-    public class StoreTests : IDisposable
+    public partial class StoreTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string release;
@@ -51,7 +51,7 @@ namespace Gallefen.Tests
             int changed = 0;
             EventHandler onChanged = (sender, e) => changed++;
             UserContext.Changed += onChanged;
-            string userFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "user.txt");
+            string userFile = AppContext.DataDirectory + "user.txt";
             try
             {
                 UserContext.Username = "demo";

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -71,6 +72,11 @@ namespace Gallefen.Apps.Management
             Process currentProcess = Process.GetCurrentProcess();
             if (currentProcess.ProcessName != appName) return true;
             Process[] allSameNameProcess = Process.GetProcessesByName(appName);
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono lists other Mono programs as mono-sgen; the modules of each name the program it runs.
+                allSameNameProcess = allSameNameProcess.Concat(Process.GetProcessesByName("mono-sgen").Where(p => p.Id != currentProcess.Id && p.Modules.Cast<ProcessModule>().Any(m => m.ModuleName == appName + ".exe"))).ToArray();
+            }
             if (allSameNameProcess.Length <= maxCount) return false;
             foreach (Process procTmp in allSameNameProcess)
             {
