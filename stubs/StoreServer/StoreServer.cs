@@ -79,23 +79,34 @@ namespace Gallefen.Stubs
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
+                byte[] answer = null;
                 try
                 {
-                    Handle(context);
+                    answer = Handle(context);
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine("error: " + e.Message);
                     context.Response.StatusCode = 500;
                 }
-                context.Response.Close();
+                try
+                {
+                    if (answer != null) context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("error: " + e.Message);
+                }
             }
         }
 
-        private void Handle(HttpListenerContext context)
+        /// <summary>
+        /// The answer's bytes, or null with the status set when there is none.
+        /// </summary>
+        private byte[] Handle(HttpListenerContext context)
         {
             string path = context.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length);
-            byte[] answer;
             if (context.Request.HttpMethod == "GET" && path.StartsWith("files/"))
             {
                 string file = releaseDirectory == null ? null : Path.GetFullPath(releaseDirectory + Uri.UnescapeDataString(path.Substring(6)));
@@ -103,9 +114,9 @@ namespace Gallefen.Stubs
                 if (file == null || !file.StartsWith(releaseDirectory) || !File.Exists(file))
                 {
                     context.Response.StatusCode = 404;
-                    return;
+                    return null;
                 }
-                answer = File.ReadAllBytes(file);
+                return File.ReadAllBytes(file);
             }
             else
             {
@@ -117,9 +128,8 @@ namespace Gallefen.Stubs
                 string text = JsonConvert.SerializeObject(Answer(code, request));
                 request.Remove("Password");
                 Console.WriteLine(code + " " + request.ToString(Formatting.None) + " -> " + text);
-                answer = Crypt(true, Encoding.UTF8.GetBytes(text), 0);
+                return Crypt(true, Encoding.UTF8.GetBytes(text), 0);
             }
-            context.Response.OutputStream.Write(answer, 0, answer.Length);
         }
 
         private object Answer(int code, JObject request)

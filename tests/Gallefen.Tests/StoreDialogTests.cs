@@ -124,7 +124,7 @@ namespace Gallefen.Tests
         [Fact]
         public void OpenUrl_HandsTheAddressToTheSystem()
         {
-            // Mono here opens no web address (it finds no handler), so a script stands for the page.
+            // Mono 6.8 here opens no web address at all, so a script stands for the page.
             string script = Path.Combine(dir, "open.sh");
             File.WriteAllText(script, "#!/bin/sh\ntouch \"$0.opened\"\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
