@@ -24,6 +24,15 @@ namespace Gallefen.Tests
                 Assert.Equal("42", browser.GetCookie("sid"));
                 NameValueCollection form = new NameValueCollection { { "name", "a b" }, { "n", "1" } };
                 Assert.Equal("POST /f name=a+b&n=1|sid=42", browser.Post(server.Url + "f", form).Content);
+
+                // Only a header is read: each result closed frees its connection (two a host).
+                HtmlBrowser.Option option = browser.CreateOption();
+                option.Url = server.Url + "h";
+                option.Timeout = 5000;
+                for (int i = 0; i < 3; i++)
+                {
+                    using (HtmlBrowser.Result result = browser.Request(option)) Assert.Equal("sid=42; path=/", result.Cookies);
+                }
             }
         }
 
@@ -43,6 +52,7 @@ namespace Gallefen.Tests
         [Fact]
         public void DataHelper_DesRoundTripsAndKeepsTextOnWrongKey()
         {
+            Assert.Throws<ArgumentOutOfRangeException>(() => DataHelper.DESEncrypt("明文 text", "short"));
             string encrypted = DataHelper.DESEncrypt("明文 text", "12345678");
             Assert.NotEqual("明文 text", encrypted);
             Assert.Equal("明文 text", DataHelper.DESDecrypt(encrypted, "12345678"));
@@ -66,7 +76,7 @@ namespace Gallefen.Tests
         {
             Assert.Equal("中文\n/\"", HtmlHelper.UnicodeDecode(@"\u4e2d\u6587\n\/\"""));
             Assert.Equal(@"\u4e2d\u0041", HtmlHelper.UnicodeEncode("中A"));
-            Assert.Equal(1577836800L, HtmlHelper.JsGetTime(new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc)));
+            Assert.Equal(1577836800000L, HtmlHelper.JsGetTime(new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc)));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Gallefen.Apps
         private static Logger _instance;
 
         /// <summary>
-        /// Lazily created under the application base directory; the null check is unsynchronized.
+        /// Lazily created under the application base directory; concurrent first callers all get the one instance.
         /// </summary>
         public static Logger Instance
         {
@@ -21,7 +21,7 @@ namespace Gallefen.Apps
             {
                 if (_instance == null)
                 {
-                    _instance = new Logger(System.AppDomain.CurrentDomain.BaseDirectory + @"\data\log");
+                    System.Threading.Interlocked.CompareExchange(ref _instance, new Logger(System.AppDomain.CurrentDomain.BaseDirectory + @"\data\log"), null);
                 }
                 return _instance;
             }

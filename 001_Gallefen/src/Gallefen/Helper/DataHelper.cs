@@ -25,7 +25,7 @@ namespace Gallefen.Helper
         {
             try
             {
-                byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
+                byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8)).Take(8).ToArray();
                 byte[] rgbIV = IV;
                 byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
 
@@ -40,7 +40,7 @@ namespace Gallefen.Helper
             }
             catch
             {
-                return encryptString;
+                throw;
             }
         }
 
@@ -54,7 +54,7 @@ namespace Gallefen.Helper
         {
             try
             {
-                byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
+                byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8)).Take(8).ToArray();
                 byte[] rgbIV = IV;
                 byte[] inputByteArray = Convert.FromBase64String(decryptString);
                 DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
@@ -78,7 +78,7 @@ namespace Gallefen.Helper
         /// <param name="encryptKey"></param>
         public static void DESEncrypt(Stream inStream, Stream outStream, string encryptKey)
         {
-            byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
+            byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8)).Take(8).ToArray();
             byte[] rgbIV = IV;
             byte[] buffer = new byte[10240];
 
@@ -104,7 +104,7 @@ namespace Gallefen.Helper
         /// <param name="decryptKey"></param>
         public static void DESDecrypt(Stream inStream, Stream outStream, string decryptKey)
         {
-            byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
+            byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8)).Take(8).ToArray();
             byte[] rgbIV = IV;
             byte[] buffer = new byte[10240];
 

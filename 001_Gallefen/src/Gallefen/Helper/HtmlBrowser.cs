@@ -196,8 +196,10 @@ namespace Gallefen.Helper
                 request.ContentType = option.ContentType;
                 request.ContentLength = bytes.Length;
 
-                request.GetRequestStream().Write(bytes, 0, bytes.Length);
-                request.GetRequestStream().Close();
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
             }
             else
             {
@@ -411,7 +413,7 @@ namespace Gallefen.Helper
                     Content += "&";
                 }
 
-                Content = Content + name + "=" + HttpUtility.UrlEncode(value);
+                Content = Content + HttpUtility.UrlEncode(name) + "=" + HttpUtility.UrlEncode(value);
             }
 
             /// <summary>
@@ -430,9 +432,9 @@ namespace Gallefen.Helper
         #region 响应结果类
 
         /// <summary>
-        /// Http响应结果类。
+        /// Http响应结果类。只读取响应头时，用完须释放以归还连接。
         /// </summary>
-        public class Result
+        public class Result : IDisposable
         {
 
             private string content;
@@ -502,12 +504,13 @@ namespace Gallefen.Helper
             {
                 get
                 {
+                    using (Stream stream = ContentStream)
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
                         byte[] bytes = new byte[1024];
                         while (true)
                         {
-                            int readBytes = ContentStream.Read(bytes, 0, bytes.Length);
+                            int readBytes = stream.Read(bytes, 0, bytes.Length);
                             if (readBytes == 0) break;
                             memoryStream.Write(bytes, 0, readBytes);
                         }
@@ -557,6 +560,14 @@ namespace Gallefen.Helper
             public string GetHeader(string headerName)
             {
                 return response.GetResponseHeader(headerName);
+            }
+
+            /// <summary>
+            /// 关闭响应，释放连接。
+            /// </summary>
+            public void Dispose()
+            {
+                response.Close();
             }
         }
 

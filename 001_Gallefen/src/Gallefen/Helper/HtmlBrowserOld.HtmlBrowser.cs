@@ -168,7 +168,7 @@ namespace Gallefen.Helper
 		{
             if (data != null && data.Count > 0)
             {
-                url = url + "?" + GetSubmitData(data);
+                url = url + (url.Contains("?") ? "&" : "?") + GetSubmitData(data);
             }
 			
 			HttpWebRequest httpWebRequest = GetRequest(url);
@@ -234,8 +234,10 @@ namespace Gallefen.Helper
             httpWebRequest.ContentType = ContentType;
             httpWebRequest.ContentLength = dataBytes.Length;
 
-            httpWebRequest.GetRequestStream().Write(dataBytes, 0, dataBytes.Length);
-            httpWebRequest.GetRequestStream().Close();
+            using (Stream stream = httpWebRequest.GetRequestStream())
+            {
+                stream.Write(dataBytes, 0, dataBytes.Length);
+            }
 
             string html = null;
             HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
@@ -258,7 +260,7 @@ namespace Gallefen.Helper
         {
             if (data != null && data.Count > 0)
             {
-                url = url + "?" + GetSubmitData(data);
+                url = url + (url.Contains("?") ? "&" : "?") + GetSubmitData(data);
             }
 
             HttpWebRequest httpWebRequest = GetRequest(url);
@@ -308,7 +310,7 @@ namespace Gallefen.Helper
             string dataString = "";
             foreach (string key in data.Keys)
             {
-                dataString += key + "=" + HttpUtility.UrlEncode(data[key]) + "&";
+                dataString += HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(data[key]) + "&";
             }
             if (dataString.Length > 0)
             {
@@ -336,6 +338,7 @@ namespace Gallefen.Helper
 				if (readBytes == 0) break;
 				memoryStream.Write(bytes, 0, readBytes);
 			}
+			stream.Close();
 			return memoryStream;
         }
 

@@ -59,6 +59,9 @@ namespace Gallefen.Helper
                             sb.Append((char)ushort.Parse(dataString.Substring(i + 1, 4), System.Globalization.NumberStyles.HexNumber));
                             i += 4;
                             break;
+                        default:
+                            sb.Append('\\').Append(dataString[i]);
+                            break;
                     }
                 }
                 else
@@ -102,7 +105,7 @@ namespace Gallefen.Helper
         public static long JsGetTime(DateTime dt)
         {
             System.DateTime startTime = dt.ToUniversalTime();
-            long t = (startTime.Ticks - 621355968000000000) / 10000000;
+            long t = (startTime.Ticks - 621355968000000000) / 10000;
 
             return t;
         }

@@ -24,6 +24,7 @@ namespace Gallefen.Helper {
             // Blocks until Invoke_Exec sets the handle; if called on the owning thread itself, the
             // posted call cannot run and this waits forever.
             item.WaitHandle.WaitOne();
+            item.WaitHandle.Close();
             if (item.Error != null) throw item.Error;
 
             return item.Result;
