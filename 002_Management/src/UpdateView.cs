@@ -67,6 +67,7 @@ internal class UpdateView : Form
 		// that has not yet exited.
 		frmProcessing.ShowDialog();
 		thread.Abort();
+		frmProcessing.Dispose();
 	}
 
 	private static void ProcessUpdate(object state)
@@ -90,9 +91,12 @@ internal class UpdateView : Form
 				{
 					// A forced update skips the prompt. The dialog runs on the UI thread, and
 					// isUpdate is read only after Invoke returns.
-					if (UpdateContext.Information.IsMustUpdate || new UpdateView().ShowDialog() == DialogResult.OK)
+					using (UpdateView view = UpdateContext.Information.IsMustUpdate ? null : new UpdateView())
 					{
-						isUpdate = true;
+						if (view == null || view.ShowDialog() == DialogResult.OK)
+						{
+							isUpdate = true;
+						}
 					}
 				}));
 				if (isUpdate)

@@ -96,6 +96,15 @@ namespace Gallefen.Tests
             Assert.True(UserContext.UILogin());
             Assert.True(UserContext.IsLogged);
             UserContext.Logout();
+
+            // The progress window closed while the store has not answered yet.
+            System.Net.Sockets.TcpListener silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            AppContext.StoreUrl = "http://" + silent.LocalEndpoint + "/";
+            UserContext.Username = "demo";
+            UserContext.Password = "demo123";
+            WhileModal(form => { if (form.Name == "frmProcessing") form.Close(); }, () => Assert.False(UserContext.UILogin()));
+            silent.Stop();
         }
 
         [Fact]

@@ -104,6 +104,10 @@ namespace Gallefen.Tests
             File.WriteAllText(Path.Combine(release, name + ".same"), "same");
             File.WriteAllText(Path.Combine(baseDir, name + ".same"), "same");
             File.WriteAllText(Path.Combine(release, name + ".new"), "new content");
+            // The running program's own file, which this update does not list, stays where it is.
+            string running = Path.Combine(baseDir, Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName));
+            bool made = !File.Exists(running);
+            if (made) File.WriteAllText(running, "app");
             try
             {
                 Assert.True(UpdateContext.Detect());
@@ -114,6 +118,7 @@ namespace Gallefen.Tests
                 UpdateContext.Download(UpdateContext.Files[0]);
                 UpdateContext.Update();
                 Assert.Equal("new content", File.ReadAllText(Path.Combine(baseDir, name + ".new")));
+                Assert.True(File.Exists(running));
 
                 // A store answer whose file path leaves the folder.
                 typeof(UpdateContext).GetField("updateResponse", BindingFlags.NonPublic | BindingFlags.Static)
@@ -123,6 +128,7 @@ namespace Gallefen.Tests
             finally
             {
                 foreach (string file in Directory.GetFiles(baseDir, name + "*")) File.Delete(file);
+                if (made) File.Delete(running);
             }
         }
     }

@@ -101,8 +101,10 @@ namespace Gallefen.Apps.Management
 			{
 				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(str));
 			}
-			WebClient webClient = new WebClient();
-			webClient.DownloadFile(new Uri(file.DownloadUrl), str);
+			using (WebClient webClient = new WebClient())
+			{
+				webClient.DownloadFile(new Uri(file.DownloadUrl), str);
+			}
 		}
 
 		public static void GetFiles()
@@ -194,7 +196,7 @@ namespace Gallefen.Apps.Management
 				{
 					Directory.CreateDirectory(System.IO.Path.GetDirectoryName(str1));
 				}
-				if (File.Exists(str))
+				if (File.Exists(str) && File.Exists(str2))
 				{
 					File.Move(str, str1);
 				}

@@ -144,7 +144,7 @@ namespace Gallefen.Apps.Management
             thrd.Start(objPms);
             frm.ShowDialog();
             thrd.Abort();
-            return (bool)objPms[3];
+            return (bool)(objPms[3] ?? false);
         }
         static void _Process(object state)
         {
