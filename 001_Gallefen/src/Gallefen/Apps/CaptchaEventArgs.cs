@@ -7,8 +7,8 @@ namespace Gallefen.Apps
     /// </summary>
     public class CaptchaEventArgs : System.EventArgs
     {
-        private byte[] b;
-        private string c;
+        private byte[] image;
+        private string captcha;
 
         /// <summary>
         /// 初始化 <see cref="CaptchaEventArgs"/> 类的新实例。
@@ -24,8 +24,8 @@ namespace Gallefen.Apps
         /// </summary>
         public byte[] Image
         {
-            get { return b; }
-            private set { b = value; }
+            get { return image; }
+            private set { image = value; }
         }
 
         /// <summary>
@@ -33,8 +33,8 @@ namespace Gallefen.Apps
         /// </summary>
         public string Captcha
         {
-            get { return c; }
-            set { c = value; }
+            get { return captcha; }
+            set { captcha = value; }
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Gallefen.Helper
         /// </summary>
         public HtmlBrowser()
         {
-            UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.2; WOW64; Trident/6.0)"; ;
+            UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.2; WOW64; Trident/6.0)";
             Accept = "text/html, application/xhtml+xml, */*";
             Cookie = new CookieContainer();
             Timeout = 100000;

@@ -105,7 +105,7 @@ namespace Gallefen.Helper
         public static long JsGetTime(DateTime dt)
         {
             System.DateTime startTime = dt.ToUniversalTime();
-            long t = (startTime.Ticks - 621355968000000000) / 10000;
+            long t = (startTime.Ticks - 621355968000000000) / TimeSpan.TicksPerMillisecond;
 
             return t;
         }
