@@ -1,18 +1,11 @@
 namespace Gallefen.Apps.Management
 {
 	using System;
-	using System.CodeDom.Compiler;
 	using System.Collections.Generic;
-	using System.ComponentModel;
 	using System.Diagnostics;
-	using System.Diagnostics.CodeAnalysis;
-	using System.Drawing;
 	using System.IO;
-	using System.Linq;
 	using System.Net;
-	using System.Runtime.CompilerServices;
 	using System.Windows.Forms;
-	using Gallefen;
 	using Gallefen.Helper;
 
 	public static class UpdateContext
@@ -75,8 +68,8 @@ namespace Gallefen.Apps.Management
 				MID = AppContext.MachineID,
 				Version = AppContext.Version
 			};
-			string str = request.Serialize();
-			UpdateContext.updateResponse = new UpdateResponse(AppContext.SendRequest(100, str, 2, 3000));
+			string reqData = request.Serialize();
+			UpdateContext.updateResponse = new UpdateResponse(AppContext.SendRequest(100, reqData, 2, 3000));
 			if (UpdateContext.updateResponse.Update == null)
 			{
 				UpdateContext.Information = null;
@@ -96,14 +89,14 @@ namespace Gallefen.Apps.Management
 
 		public static void Download(FileInformation file)
 		{
-			string str = UpdateContext.CombineWithin(UpdateContext.downloadDirectory, file.FilePath);
-			if (!Directory.Exists(System.IO.Path.GetDirectoryName(str)))
+			string downloadPath = UpdateContext.CombineWithin(UpdateContext.downloadDirectory, file.FilePath);
+			if (!Directory.Exists(System.IO.Path.GetDirectoryName(downloadPath)))
 			{
-				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(str));
+				Directory.CreateDirectory(System.IO.Path.GetDirectoryName(downloadPath));
 			}
 			using (WebClient webClient = new WebClient())
 			{
-				webClient.DownloadFile(new Uri(file.DownloadUrl), str);
+				webClient.DownloadFile(new Uri(file.DownloadUrl), downloadPath);
 			}
 		}
 
@@ -114,18 +107,18 @@ namespace Gallefen.Apps.Management
 				throw new InvalidOperationException("找不到可更新的版本");
 			}
 			List<FileInformation> fileInformations = new List<FileInformation>();
-			foreach (UpdateResponse.UpdateFile update in UpdateContext.updateResponse.Update.Files)
+			foreach (UpdateResponse.UpdateFile file in UpdateContext.updateResponse.Update.Files)
 			{
-				string str = UpdateContext.CombineWithin(UpdateContext.baseDirectory, update.Path);
-				UpdateContext.CombineWithin(UpdateContext.downloadDirectory, update.Path);
-				UpdateContext.CombineWithin(UpdateContext.bridgeDirectory, update.Path);
-				if (!File.Exists(str) || !(DataHelper.GetMD5String(str) == update.MD5))
+				string basePath = UpdateContext.CombineWithin(UpdateContext.baseDirectory, file.Path);
+				UpdateContext.CombineWithin(UpdateContext.downloadDirectory, file.Path);
+				UpdateContext.CombineWithin(UpdateContext.bridgeDirectory, file.Path);
+				if (!File.Exists(basePath) || DataHelper.GetMD5String(basePath) != file.MD5)
 				{
 					fileInformations.Add(new FileInformation()
 					{
-						FileSize = update.Size,
-						FilePath = update.Path,
-						DownloadUrl = update.DownloadUrl
+						FileSize = file.Size,
+						FilePath = file.Path,
+						DownloadUrl = file.DownloadUrl
 					});
 				}
 			}
@@ -159,23 +152,17 @@ namespace Gallefen.Apps.Management
 			{
 				throw new InvalidOperationException("找不到可更新的版本");
 			}
-			bool flag = false;
+			bool isListed = false;
 			string fileName = System.IO.Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
-			FileInformation[] files = UpdateContext.Files;
-			int num = 0;
-			while (num < files.Length)
+			foreach (FileInformation file in UpdateContext.Files)
 			{
-				if (files[num].FilePath.ToLower() != fileName.ToLower())
+				if (file.FilePath.ToLower() == fileName.ToLower())
 				{
-					num++;
-				}
-				else
-				{
-					flag = true;
+					isListed = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!isListed)
 			{
 				UpdateContext.Files = (new List<FileInformation>(UpdateContext.Files)
 				{
@@ -185,28 +172,26 @@ namespace Gallefen.Apps.Management
 					}
 				}).ToArray();
 			}
-			FileInformation[] fileInformationArray1 = UpdateContext.Files;
-			for (int i = 0; i < fileInformationArray1.Length; i++)
+			foreach (FileInformation file in UpdateContext.Files)
 			{
-				FileInformation file = fileInformationArray1[i];
-				string str = UpdateContext.CombineWithin(UpdateContext.baseDirectory, file.FilePath);
-				string str1 = UpdateContext.CombineWithin(UpdateContext.bridgeDirectory, file.FilePath);
-				string str2 = UpdateContext.CombineWithin(UpdateContext.downloadDirectory, file.FilePath);
-				if (!Directory.Exists(System.IO.Path.GetDirectoryName(str1)))
+				string basePath = UpdateContext.CombineWithin(UpdateContext.baseDirectory, file.FilePath);
+				string bridgePath = UpdateContext.CombineWithin(UpdateContext.bridgeDirectory, file.FilePath);
+				string downloadPath = UpdateContext.CombineWithin(UpdateContext.downloadDirectory, file.FilePath);
+				if (!Directory.Exists(System.IO.Path.GetDirectoryName(bridgePath)))
 				{
-					Directory.CreateDirectory(System.IO.Path.GetDirectoryName(str1));
+					Directory.CreateDirectory(System.IO.Path.GetDirectoryName(bridgePath));
 				}
-				if (File.Exists(str) && File.Exists(str2))
+				if (File.Exists(basePath) && File.Exists(downloadPath))
 				{
-					File.Move(str, str1);
+					File.Move(basePath, bridgePath);
 				}
-				if (!Directory.Exists(System.IO.Path.GetDirectoryName(str)))
+				if (!Directory.Exists(System.IO.Path.GetDirectoryName(basePath)))
 				{
-					Directory.CreateDirectory(System.IO.Path.GetDirectoryName(str));
+					Directory.CreateDirectory(System.IO.Path.GetDirectoryName(basePath));
 				}
-				if (File.Exists(str2))
+				if (File.Exists(downloadPath))
 				{
-					File.Move(str2, str);
+					File.Move(downloadPath, basePath);
 				}
 			}
 		}
@@ -258,10 +243,6 @@ namespace Gallefen.Apps.Management
 				{
 					this.downloadUrl = value;
 				}
-			}
-
-			public FileInformation()
-			{
 			}
 		}
 
@@ -321,10 +302,6 @@ namespace Gallefen.Apps.Management
 				{
 					this.version = value;
 				}
-			}
-
-			public UpdateInformation()
-			{
 			}
 		}
 	}
