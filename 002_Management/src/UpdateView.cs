@@ -7,7 +7,7 @@ using Gallefen.Apps.Management;
 
 internal class UpdateView : Form
 {
-	private IContainer components;
+	private IContainer components = null;
 
 	private Label label1;
 
@@ -32,7 +32,6 @@ internal class UpdateView : Form
 	/// </summary>
 	private UpdateView()
 	{
-		this.components = null;
 		this.InitializeComponent();
 		if (Form.ActiveForm == null)
 		{
@@ -60,14 +59,14 @@ internal class UpdateView : Form
 
 	public static void RunWithProgress()
 	{
-		frmProcessing frmProcessing = new frmProcessing();
-		Thread thread = new Thread(new ParameterizedThreadStart(UpdateView.ProcessUpdate));
-		thread.Start(frmProcessing);
+		frmProcessing frm = new frmProcessing();
+		Thread thread = new Thread(ProcessUpdate);
+		thread.Start(frm);
 		// ShowDialog blocks until the worker's finally closes the form; Abort then ends a thread
 		// that has not yet exited.
-		frmProcessing.ShowDialog();
+		frm.ShowDialog();
 		thread.Abort();
-		frmProcessing.Dispose();
+		frm.Dispose();
 	}
 
 	private static void ProcessUpdate(object state)
@@ -106,11 +105,8 @@ internal class UpdateView : Form
                         frm.SetMessage("加载更新列表...");
                     }));
 					UpdateContext.GetFiles();
-					UpdateContext.FileInformation[] files = UpdateContext.Files;
-					for (int i = 0; i < files.Length; i++)
+					foreach (UpdateContext.FileInformation file in UpdateContext.Files)
 					{
-						// A per-iteration copy, so each delegate captures its own file.
-						UpdateContext.FileInformation file = files[i];
                         frm.Invoke(new Action(delegate
                         {
                             frm.SetMessage(file.FilePath);

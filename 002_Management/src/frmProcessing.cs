@@ -7,7 +7,7 @@ using System.Windows.Forms;
 /// </summary>
 internal class frmProcessing : Form
 {
-	private System.ComponentModel.IContainer components;
+	private System.ComponentModel.IContainer components = null;
 
 	private Label label1;
 
@@ -15,7 +15,6 @@ internal class frmProcessing : Form
 
 	public frmProcessing()
 	{
-		this.components = null;
 		this.InitializeComponent();
 		// With no active form there is no parent to center on, so the screen is used instead.
 		if (Form.ActiveForm == null)

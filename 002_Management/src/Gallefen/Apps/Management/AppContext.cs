@@ -123,14 +123,14 @@ namespace Gallefen.Apps.Management
             return machineId;
         }
 
-        internal static string SendRequest(int requestTimes, string requestData, int retryCount, int retryInterval)
+        internal static string SendRequest(int requestCode, string requestData, int retryCount, int retryInterval)
         {
             byte[] keyBytes = new byte[_DESKey.Length];
             for (int i = 0; i < keyBytes.Length; i++) keyBytes[i] = (byte)(0xFF - _DESKey[i]);
-            byte[] timeBytes = BitConverter.GetBytes(requestTimes);
+            byte[] codeBytes = BitConverter.GetBytes(requestCode);
             byte[] dataBytes = DesEncrypt(keyBytes, Encoding.UTF8.GetBytes(requestData));
             byte[] encodeBytes = new byte[4 + dataBytes.Length];
-            Buffer.BlockCopy(timeBytes, 0, encodeBytes, 0, 4);
+            Buffer.BlockCopy(codeBytes, 0, encodeBytes, 0, 4);
             Buffer.BlockCopy(dataBytes, 0, encodeBytes, 4, dataBytes.Length);
             HtmlBrowser brow = new HtmlBrowser();
             HtmlBrowser.Option op = brow.CreateOption();
@@ -169,7 +169,7 @@ namespace Gallefen.Apps.Management
                 byte[] buffer = new byte[1024];
                 do
                 {
-                    count = msPlaintext.Read(buffer, 0, 1024);
+                    count = msPlaintext.Read(buffer, 0, buffer.Length);
                     crypto.Write(buffer, 0, count);
                 }
                 while (count > 0);
@@ -193,7 +193,7 @@ namespace Gallefen.Apps.Management
                 byte[] buffer = new byte[1024];
                 do
                 {
-                    count = msPlaintext.Read(buffer, 0, 1024);
+                    count = msPlaintext.Read(buffer, 0, buffer.Length);
                     crypto.Write(buffer, 0, count);
                 }
                 while (count > 0);

@@ -10,12 +10,12 @@ namespace Gallefen.Apps.Management
         static UserContext()
         {
             _UserFile = AppContext.DataDirectory + "user.txt";
-            _Ck = "KEY_HERE";
+            _CacheKey = "KEY_HERE";
             _ReadCacheUser();
         }
 
         private static string _UserFile;
-        private static string _Ck;
+        private static string _CacheKey;
 
         #region user
 
@@ -98,7 +98,7 @@ namespace Gallefen.Apps.Management
             {
                 using (StreamReader sr = new StreamReader(_UserFile))
                 {
-                    string[] sLst = AppContext.DesDecryptFromBase64(_Ck, sr.ReadToEnd()).Split(new string[] { "----" }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] sLst = AppContext.DesDecryptFromBase64(_CacheKey, sr.ReadToEnd()).Split(new string[] { "----" }, StringSplitOptions.RemoveEmptyEntries);
                     Username = sLst[0]; Password = sLst[1];
                 }
             }
@@ -111,7 +111,7 @@ namespace Gallefen.Apps.Management
                 if (!Directory.Exists(Path.GetDirectoryName(_UserFile))) Directory.CreateDirectory(Path.GetDirectoryName(_UserFile));
                 using (StreamWriter sw = new StreamWriter(_UserFile))
                 {
-                    sw.Write(AppContext.DesEncryptToBase64(_Ck, Username + "----" + Password));
+                    sw.Write(AppContext.DesEncryptToBase64(_CacheKey, Username + "----" + Password));
                 }
             }
             catch { }

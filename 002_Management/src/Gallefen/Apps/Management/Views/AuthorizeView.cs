@@ -12,7 +12,7 @@ namespace Gallefen.Apps.Management.Views
 	/// </summary>
 	public class AuthorizeView : Form
 	{
-		private IContainer components;
+		private IContainer components = null;
 
 		private TabControl tabControl1;
 
@@ -48,7 +48,6 @@ namespace Gallefen.Apps.Management.Views
 
 		public AuthorizeView(string appName, int view)
 		{
-			this.components = null;
 			this.InitializeComponent();
             // The designer title starts with a separator, so the app name is put in front of it.
             this.Text = string.Concat(appName, this.Text);
@@ -124,8 +123,7 @@ namespace Gallefen.Apps.Management.Views
 		{
             // The app code is added to the query string so the purchase page knows which product
             // to sell.
-            string text = "http://www.vendor.example/buy.aspx?";
-            AppContext.OpenUrl(text + "appcode=" + AppContext.AppCode);
+            AppContext.OpenUrl("http://www.vendor.example/buy.aspx?appcode=" + AppContext.AppCode);
 		}
 
 		private void ShowMessage(string message)
